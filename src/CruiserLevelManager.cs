@@ -118,13 +118,15 @@ public class CruiserLevelManager : MonoBehaviour
             // carried or stowed cans.
             if (can.IsCarried || can.StowedInCarId >= 0)
             {
+                // A stowed can's pose goes as its place in the car, as StowInCarLocal sends it.
+                FuelCruiserVehicle stowCar = FuelCruiserVehicle.FindById(can.StowedInCarId);
                 NetworkSync.BroadcastCanState(
                     can.CanId,
                     can.CarrierActorId,
                     can.StowedInCarId,
                     can.RemainingFuel,
-                    can.transform.position,
-                    can.transform.rotation);
+                    stowCar != null ? stowCar.transform.InverseTransformPoint(can.transform.position) : can.transform.position,
+                    stowCar != null ? Quaternion.Inverse(stowCar.transform.rotation) * can.transform.rotation : can.transform.rotation);
             }
         }
     }

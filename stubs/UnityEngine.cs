@@ -39,6 +39,23 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>
+        /// Every live object of the type, components and game objects alike.
+        /// </summary>
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            var found = new List<T>();
+            foreach (GameObject go in EngineHost.Objects)
+            {
+                if (go is T match)
+                {
+                    found.Add(match);
+                }
+                found.AddRange(go.GetComponents<T>());
+            }
+            return found.ToArray();
+        }
+
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -380,6 +397,19 @@ namespace UnityEngine
         }
 
         internal List<Component> Components => _components;
+
+        internal T[] GetComponents<T>()
+        {
+            var found = new List<T>();
+            foreach (Component c in _components)
+            {
+                if (c is T match && !c.Destroyed)
+                {
+                    found.Add(match);
+                }
+            }
+            return found.ToArray();
+        }
 
         public T GetComponentInParent<T>()
         {

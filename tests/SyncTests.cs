@@ -1,0 +1,140 @@
+using System.Collections.Generic;
+using System.Linq;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using Photon.Realtime;
+using UnityEngine;
+using Xunit;
+
+namespace FuelCruiser.Tests;
+
+public class SyncTests : PluginTest
+{
+    private static void JoinAs(int actor, bool master)
+    {
+        GameManager.instance.gameMode = 1;
+        PhotonNetwork.JoinRoom(actor, master);
+        PhotonNetwork.AddPlayer(master ? 2 : 1);
+    }
+
+    private static void Receive(byte code, object data) => PhotonNetwork.Deliver(new EventData { Code = code, CustomData = data });
+
+    private static List<SentEvent> Sent(byte code) => PhotonNetwork.SentEvents.Where(e => e.Code == code).ToList();
+
+    [Fact]
+    public void TheMastersSpawnEventsRebuildTheSameCarsAndCansOnAClient()
+    {
+        JoinAs(1, master: true);
+        LoadLevel();
+        FuelCruiserVehicle masterCar = Car;
+        object[] carData = (object[])Sent(NetworkSync.EventSpawnCar).Single().Content;
+        Assert.Equal(new object[] { 1, masterCar.CurrentFuel, (int)PaintTheme.SalvageYellow }, new[] { carData[0], carData[3], carData[4] });
+        Assert.True(Vector3.Distance((Vector3)carData[1], masterCar.transform.position) < 0.1f);
+        List<object[]> canData = Sent(NetworkSync.EventSpawnCan).Select(e => (object[])e.Content).ToList();
+        Assert.Equal(4, canData.Count);
+        Assert.All(Sent(NetworkSync.EventSpawnCan), e => Assert.Equal(ReceiverGroup.Others, e.Options.Receivers));
+
+        EngineHost.ResetWorld();
+        JoinAs(2, master: false);
+        LoadLevel();
+        Assert.Empty(FuelCruiserVehicle.AllCars);
+        Receive(NetworkSync.EventSpawnCar, carData);
+        canData.ForEach(d => Receive(NetworkSync.EventSpawnCan, d));
+        Run(0.5f);
+
+        FuelCruiserVehicle car = Car;
+        Assert.Equal(1, car.CarId);
+        Assert.Equal((float)carData[3], car.CurrentFuel);
+        Assert.True(Vector3.Distance((Vector3)carData[1], car.transform.position) < 0.01f);
+        Assert.Equal(canData.Select(d => (int)d[0]).OrderBy(i => i), FuelCanItem.AllCans.Select(c => c.CanId).OrderBy(i => i));
+    }
+
+    [Fact]
+    public void AClientAsksTheMasterOncePerLevel()
+    {
+        JoinAs(2, master: false);
+        LoadLevel();
+        Run(2f);
+        SentEvent request = Sent(NetworkSync.EventSyncRequest).Single();
+        Assert.Equal(2, request.Content);
+        Assert.Equal(ReceiverGroup.MasterClient, request.Options.Receivers);
+
+        RunManager.instance.ChangeLevel(true, false);
+        LevelGenerator.Generate(LevelKind.Level);
+        Run(1.5f);
+        Assert.Equal(2, Sent(NetworkSync.EventSyncRequest).Count);
+    }
+
+    [Fact]
+    public void TheMasterAnswersASyncRequestWithTheLevelSnapshot()
+    {
+        JoinAs(1, master: true);
+        PhotonNetwork.AddPlayer(3);
+        LoadLevel();
+        FuelCruiserVehicle car = Car;
+        FuelCanItem carried = FuelCanItem.AllCans[1];
+        Receive(NetworkSync.EventSeatChange, new object[] { car.CarId, 0, 3 });
+        Receive(NetworkSync.EventCanState, new object[] { carried.CanId, 3, -1, 20f, Vector3.zero, Quaternion.identity });
+        FuelCanItem stowed = FuelCanItem.AllCans[2];
+        var slot = new Vector3(0.26f, 0.4f, -0.58f);
+        Receive(NetworkSync.EventCanState, new object[] { stowed.CanId, -1, car.CarId, 45f, slot, Quaternion.Euler(0f, 8f, 0f) });
+        Run(0.1f);
+        PhotonNetwork.SentEvents.Clear();
+
+        Receive(NetworkSync.EventSyncRequest, 2);
+        Assert.Equal(new[] { 2 }, Sent(NetworkSync.EventSpawnCar).Single().Options.TargetActors);
+        Assert.Equal(4, Sent(NetworkSync.EventSpawnCan).Count(e => e.Options.TargetActors.SequenceEqual(new[] { 2 })));
+        Assert.Equal(new object[] { car.CarId, 0, 3 }, (object[])Sent(NetworkSync.EventSeatChange).Single().Content);
+        List<object[]> canStates = Sent(NetworkSync.EventCanState).Select(e => (object[])e.Content).ToList();
+        Assert.Equal(new object[] { carried.CanId, 3, -1, 20f }, canStates.Single(d => (int)d[0] == carried.CanId).Take(4));
+        // A stowed can's pose goes as its place in the car, as a stow sends it.
+        object[] stowState = canStates.Single(d => (int)d[0] == stowed.CanId);
+        Assert.Equal(car.CarId, stowState[2]);
+        Assert.True(Vector3.Distance(slot, (Vector3)stowState[4]) < 0.01f);
+        Assert.Equal(8f, ((Quaternion)stowState[5]).eulerAngles.y, 1);
+    }
+
+    [Fact]
+    public void StateSeatHornAndCanEventsReachTheirCarOrCan()
+    {
+        JoinAs(2, master: false);
+        LoadLevel();
+        Receive(NetworkSync.EventSpawnCar, new object[] { 7, new Vector3(10f, 0f, 4f), Quaternion.identity, 30f, 0, 99 });
+        Receive(NetworkSync.EventSpawnCan, new object[] { 3, new Vector3(14f, 0f, 4f), Quaternion.identity, 45f });
+        FuelCruiserVehicle car = FuelCruiserVehicle.FindById(7);
+        FuelCanItem can = FuelCanItem.FindById(3);
+
+        Receive(NetworkSync.EventCarState, new object[] { 7, new Vector3(12f, 0f, 4f), Quaternion.Euler(0f, 90f, 0f), new Vector3(5f, 0f, 0f), 25f, true, true, false, 0f });
+        Run(1f);
+        Assert.True(Vector3.Distance(car.transform.position, new Vector3(12f, 0f, 4f)) < 0.05f);
+        Assert.Equal(90f, car.transform.eulerAngles.y, 0);
+        Assert.Equal(25f, car.CurrentFuel, 1);
+        Assert.True(car.EngineRunning);
+
+        Receive(NetworkSync.EventCarFuel, new object[] { 7, 0f, true, true });
+        Assert.False(car.EngineRunning);
+        Receive(NetworkSync.EventSeatChange, new object[] { 7, 1, 1 });
+        Assert.Equal(1, car.PassengerActorId);
+        Receive(NetworkSync.EventCarAction, new object[] { 7, NetworkSync.ActionHorn });
+        Assert.Same(ProceduralAudio.DualToneHorn, car.GetComponentsInChildren<AudioSource>(true).Single(s => s.name == "Audio_Horn").LastOneShot);
+        Receive(NetworkSync.EventCanState, new object[] { 3, 1, -1, 12f, Vector3.zero, Quaternion.identity });
+        Assert.True(can.IsCarried);
+        Assert.Equal(12f, can.RemainingFuel);
+        Receive(NetworkSync.EventCanState, new object[] { 3, -1, 7, 12f, new Vector3(0.26f, 0.4f, -0.58f), Quaternion.identity });
+        Assert.Equal(1, car.GetStowedCanCount());
+    }
+
+    [Fact]
+    public void ADepartedActorsSeatIsFreed()
+    {
+        JoinAs(1, master: true);
+        LoadLevel();
+        Receive(NetworkSync.EventSeatChange, new object[] { Car.CarId, 0, 2 });
+        Run(1.3f);
+        Assert.Equal(2, Car.DriverActorId);
+
+        PhotonNetwork.RemovePlayer(2);
+        Run(1.3f);
+        Assert.Equal(-1, Car.DriverActorId);
+    }
+}
