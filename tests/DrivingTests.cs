@@ -51,6 +51,23 @@ public class DrivingTests : PluginTest
     }
 
     [Fact]
+    public void ReverseBacksUpSlowlyAndTheHandbrakeDrifts()
+    {
+        FuelCruiserVehicle car = BoardWithFuel(80f);
+        Vector3 start = car.transform.position;
+        Hold(Key.S, 3f);
+        Assert.True(Vector3.Dot(car.transform.position - start, car.transform.forward) < -5f);
+        Assert.InRange(car.CurrentSpeedKmh, 15f, ModConfig.MaxReverseSpeed.Value * 3.6f + 1f);
+
+        Hold(Key.W, 3f);
+        Keyboard.current.Press(Key.W);
+        Keyboard.current.Press(Key.Space);
+        Keyboard.current.Press(Key.D);
+        Run(0.1f);
+        Assert.True(car.IsDrifting);
+    }
+
+    [Fact]
     public void TurboGoesFasterAndBurnsMore()
     {
         FuelCruiserVehicle car = BoardWithFuel(100f);

@@ -68,6 +68,31 @@ public class OnFootTests : PluginTest
     }
 
     [Fact]
+    public void ChatBlocksInteractionAndADeadCarrierDropsTheCan()
+    {
+        LoadLevel();
+        FuelCanItem can = FuelCanItem.AllCans[0];
+        ChatManager.instance.chatActive = true;
+        try
+        {
+            StandAndLookAt(can.transform.position + new Vector3(0f, 0f, -2f), can.transform.position + CanCenter);
+            Tap(Key.E);
+            Assert.Null(ItemInfoExtraUI.instance.LastText);
+            Assert.False(can.IsCarried);
+        }
+        finally
+        {
+            ChatManager.instance.chatActive = false;
+        }
+
+        Tap(Key.E);
+        Assert.True(can.IsCarriedLocally);
+        PlayerAvatar.instance.deadSet = true;
+        EngineHost.RunFrame(Frame);
+        Assert.False(can.IsCarried);
+    }
+
+    [Fact]
     public void HoldingInteractPoursFuelAtTheRefuelRate()
     {
         LoadLevel();

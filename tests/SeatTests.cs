@@ -62,6 +62,9 @@ public class SeatTests : PluginTest
         Assert.Equal(1, car.PassengerActorId);
         Assert.False(FuelCruiserVehicle.LocalIsDriver);
         Assert.Equal("BOARDED PASSENGER SEAT", LastFocus);
+        Vector3 parked = car.transform.position;
+        Hold(Key.W, 1f);
+        Assert.True(Vector3.Distance(parked, car.transform.position) < 0.1f);
 
         Tap(Key.E);
         Seat(car, 1, 3);

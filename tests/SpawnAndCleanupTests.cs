@@ -22,6 +22,9 @@ public class SpawnAndCleanupTests : PluginTest
         Assert.InRange(car.CurrentFuel, ModConfig.StartingFuelMin.Value, ModConfig.StartingFuelMax.Value);
         Assert.All(StartRoomPoints, p => Assert.True(Vector3.Distance(car.transform.position, p) > 5f));
         Assert.InRange(car.transform.position.y, -0.05f, 0.1f);
+        // Only the car's own nine body colliders and its trunk trigger are left; the model's parts
+        // lose theirs.
+        Assert.Equal(10, car.GetComponentsInChildren<Collider>(true).Length);
 
         Assert.Equal(4, FuelCanItem.AllCans.Count);
         Assert.All(FuelCanItem.AllCans, c => Assert.Equal(45f, c.RemainingFuel));

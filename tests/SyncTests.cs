@@ -27,6 +27,7 @@ public class SyncTests : PluginTest
         JoinAs(1, master: true);
         LoadLevel();
         FuelCruiserVehicle masterCar = Car;
+        Color masterPaint = Paint(masterCar);
         object[] carData = (object[])Sent(NetworkSync.EventSpawnCar).Single().Content;
         Assert.Equal(new object[] { 1, masterCar.CurrentFuel, (int)PaintTheme.SalvageYellow }, new[] { carData[0], carData[3], carData[4] });
         Assert.True(Vector3.Distance((Vector3)carData[1], masterCar.transform.position) < 0.1f);
@@ -47,6 +48,20 @@ public class SyncTests : PluginTest
         Assert.Equal((float)carData[3], car.CurrentFuel);
         Assert.True(Vector3.Distance((Vector3)carData[1], car.transform.position) < 0.01f);
         Assert.Equal(canData.Select(d => (int)d[0]).OrderBy(i => i), FuelCanItem.AllCans.Select(c => c.CanId).OrderBy(i => i));
+        Assert.Equal(masterPaint, Paint(car));
+
+        // The same id again only moves the car; another seed paints another colour.
+        Receive(NetworkSync.EventSpawnCar, new object[] { 1, new Vector3(8f, 0f, 4f), Quaternion.identity, 50f, 0, carData[5] });
+        Receive(NetworkSync.EventSpawnCar, new object[] { 2, new Vector3(-14f, 0f, 6f), Quaternion.identity, 50f, 0, (int)carData[5] + 1 });
+        Assert.Equal(2, FuelCruiserVehicle.AllCars.Count);
+        Assert.Equal(50f, car.CurrentFuel);
+        Assert.Equal(masterPaint, Paint(car));
+        Assert.NotEqual(masterPaint, Paint(FuelCruiserVehicle.FindById(2)));
+    }
+
+    private static Color Paint(FuelCruiserVehicle car)
+    {
+        return car.GetComponentsInChildren<Renderer>(true).Single(r => r.name == "HoodBase").sharedMaterial.color;
     }
 
     [Fact]
@@ -119,7 +134,10 @@ public class SyncTests : PluginTest
         Assert.Same(ProceduralAudio.DualToneHorn, car.GetComponentsInChildren<AudioSource>(true).Single(s => s.name == "Audio_Horn").LastOneShot);
         Receive(NetworkSync.EventCanState, new object[] { 3, 1, -1, 12f, Vector3.zero, Quaternion.identity });
         Assert.True(can.IsCarried);
+        Assert.False(can.IsCarriedLocally);
         Assert.Equal(12f, can.RemainingFuel);
+        Receive(NetworkSync.EventCanState, new object[] { 3, 2, -1, 12f, Vector3.zero, Quaternion.identity });
+        Assert.True(can.IsCarriedLocally);
         Receive(NetworkSync.EventCanState, new object[] { 3, -1, 7, 12f, new Vector3(0.26f, 0.4f, -0.58f), Quaternion.identity });
         Assert.Equal(1, car.GetStowedCanCount());
     }
