@@ -269,11 +269,6 @@ public class PlayerController : MonoBehaviour
     public Rigidbody rb;
     private float _kinematicTimer;
 
-    /// <summary>
-    /// Host: seconds left of the game's input and crouch locks.
-    /// </summary>
-    public float InputDisableTimer, CrouchOverrideTimer;
-
     private void Awake()
     {
         instance = this;
@@ -286,14 +281,17 @@ public class PlayerController : MonoBehaviour
         rb.isKinematic = true;
     }
 
-    public void InputDisable(float time) => InputDisableTimer = time;
+    // This player is moved by the host, not by input, so there is nothing to lock.
+    public void InputDisable(float time)
+    {
+    }
 
-    public void CrouchOverride(float time) => CrouchOverrideTimer = time;
+    public void CrouchOverride(float time)
+    {
+    }
 
     private void Update()
     {
-        InputDisableTimer -= Time.deltaTime;
-        CrouchOverrideTimer -= Time.deltaTime;
         if (_kinematicTimer > 0f)
         {
             _kinematicTimer -= Time.deltaTime;

@@ -79,8 +79,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object obj) => obj != null;
-
         public override bool Equals(object other) => ReferenceEquals(this, other);
 
         public override int GetHashCode() => _instanceId;
@@ -261,7 +259,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public Transform transform { get; private set; }
         public bool activeSelf => _activeSelf;
-        public GameObject gameObject => this;
 
         public bool activeInHierarchy
         {
@@ -276,10 +273,6 @@ namespace UnityEngine
                 }
                 return true;
             }
-        }
-
-        public GameObject() : this("New Game Object")
-        {
         }
 
         public GameObject(string name)
@@ -853,7 +846,6 @@ namespace UnityEngine
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Exp(float f) => (float)Math.Exp(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Abs(float f) => Math.Abs(f);
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
@@ -896,8 +888,6 @@ namespace UnityEngine
         }
 
         public static Vector2 zero => new Vector2(0f, 0f);
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
     public struct Vector3
@@ -940,12 +930,6 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-
-        public override bool Equals(object other) => other is Vector3 v && v == this;
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
@@ -1122,8 +1106,6 @@ namespace UnityEngine
             Vector3 t = Vector3.Cross(u, v) * 2f;
             return v + t * q.w + Vector3.Cross(u, t);
         }
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
     public struct Color
@@ -1154,13 +1136,6 @@ namespace UnityEngine
             t = Mathf.Clamp01(t);
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
-
-        public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
-        public static bool operator !=(Color x, Color y) => !(x == y);
-        public override bool Equals(object other) => other is Color c && c == this;
-        public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     public struct Rect
@@ -1204,9 +1179,7 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { name = texture.name };
     }
 
     public class Material : Object
@@ -1233,9 +1206,7 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : Color.white;
         public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out float f) ? f : 0f;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public class Renderer : Component

@@ -159,7 +159,7 @@ public class DrivingTests : PluginTest
         Run(0.2f);
         Vector3 pivot = car.transform.position + Vector3.up * 1.28f;
         Vector3 chase = SemiFunc.MainCamera().transform.position;
-        Assert.Equal(Mathf.Sqrt(3.15f * 3.15f + 0.45f * 0.45f), Vector3.Distance(chase, pivot), 1);
+        Assert.Equal((float)System.Math.Sqrt(3.15f * 3.15f + 0.45f * 0.45f), Vector3.Distance(chase, pivot), 1);
         Assert.True(Vector3.Dot(chase - car.transform.position, car.transform.forward) < -3f);
     }
 }

@@ -1,6 +1,4 @@
 using System.Linq;
-using Photon.Pun;
-using ExitGames.Client.Photon;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -44,11 +42,9 @@ public class HudAndMapTests : PluginTest
     [Fact]
     public void APassengerSeesOnlyTheirControls()
     {
-        GameManager.instance.gameMode = 1;
-        PhotonNetwork.JoinRoom(1, true);
-        PhotonNetwork.AddPlayer(2);
+        JoinRoom(1, true, 2);
         LoadLevel();
-        PhotonNetwork.Deliver(new EventData { Code = NetworkSync.EventSeatChange, CustomData = new object[] { Car.CarId, 0, 2 } });
+        Receive(NetworkSync.EventSeatChange, new object[] { Car.CarId, 0, 2 });
         BoardCar(Car);
         Assert.Equal("FUEL CRUISER  [PASSENGER]", Label("TitleLabel").text);
         Assert.Equal("[V] Switch Camera   [H] Horn   [E] Exit Passenger Seat", Label("ControlsLabel").text);

@@ -13,20 +13,10 @@ public class LoadAndSettingsTests : PluginTest
     [Fact]
     public void LoadingWritesTheSettingsBuildsTheClipsAndPatchesTheLevelChange()
     {
-        var log = new StringWriter();
-        TextWriter stdout = Console.Out;
-        Console.SetOut(log);
-        FuelCruiserPlugin plugin;
-        try
-        {
-            plugin = Load();
-        }
-        finally
-        {
-            Console.SetOut(stdout);
-        }
+        FuelCruiserPlugin plugin = null;
+        string log = CaptureLog(() => plugin = Load());
 
-        Assert.Contains("[Info   :FuelCruiser] Fuel Cruiser v1.0.0 loaded.", log.ToString());
+        Assert.Contains("[Info   :FuelCruiser] Fuel Cruiser v1.0.0 loaded.", log);
         string[] sections = File.ReadAllLines(ConfigFile).Where(l => l.StartsWith("[")).ToArray();
         Assert.Equal(new[] { "[1. Spawning]", "[2. Fuel Economy]", "[3. Driving]", "[4. Combat & Cargo]", "[5. Visuals & Audio]", "[6. Controls]" }, sections);
         Assert.Contains("InteractKey = E", File.ReadAllText(ConfigFile));

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
+using ExitGames.Client.Photon;
 using FuelCruiser;
 using Photon.Pun;
 using UnityEngine;
@@ -85,6 +86,24 @@ public abstract class PluginTest : IDisposable
         Keyboard.current.Release(key);
     }
 
+    /// <summary>
+    /// Makes the run multiplayer, with the local client in the room as the given actor.
+    /// </summary>
+    protected static void JoinRoom(int localActor, bool master, params int[] others)
+    {
+        GameManager.instance.gameMode = 1;
+        PhotonNetwork.JoinRoom(localActor, master);
+        foreach (int actor in others)
+        {
+            PhotonNetwork.AddPlayer(actor);
+        }
+    }
+
+    /// <summary>
+    /// Hands the plug-in an event as if a peer had sent it.
+    /// </summary>
+    protected static void Receive(byte code, object data) => PhotonNetwork.Deliver(new EventData { Code = code, CustomData = data });
+
     protected static FuelCruiserVehicle Car => FuelCruiserVehicle.AllCars.Single();
 
     /// <summary>
@@ -110,6 +129,25 @@ public abstract class PluginTest : IDisposable
     {
         StandAndLookAt(car.transform.position - car.transform.right * 2f, car.transform.position + Vector3.up * 0.55f);
         Tap(Key.E);
+    }
+
+    /// <summary>
+    /// What the plug-in logs while the action runs.
+    /// </summary>
+    protected static string CaptureLog(Action action)
+    {
+        var log = new StringWriter();
+        TextWriter stdout = Console.Out;
+        Console.SetOut(log);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(stdout);
+        }
+        return log.ToString();
     }
 
     protected static string LastFocus => SemiFunc.FocusMessages.LastOrDefault();

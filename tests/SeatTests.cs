@@ -1,5 +1,3 @@
-using ExitGames.Client.Photon;
-using Photon.Pun;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -8,19 +6,7 @@ namespace FuelCruiser.Tests;
 
 public class SeatTests : PluginTest
 {
-    private static void Seat(FuelCruiserVehicle car, int seat, int actor)
-    {
-        PhotonNetwork.Deliver(new EventData { Code = NetworkSync.EventSeatChange, CustomData = new object[] { car.CarId, seat, actor } });
-    }
-
-    private void LoadMultiplayerLevel()
-    {
-        GameManager.instance.gameMode = 1;
-        PhotonNetwork.JoinRoom(1, true);
-        PhotonNetwork.AddPlayer(2);
-        PhotonNetwork.AddPlayer(3);
-        LoadLevel();
-    }
+    private static void Seat(FuelCruiserVehicle car, int seat, int actor) => Receive(NetworkSync.EventSeatChange, new object[] { car.CarId, seat, actor });
 
     [Fact]
     public void AFreeCarSeatsTheDriverAndStartsTheEngine()
@@ -55,7 +41,8 @@ public class SeatTests : PluginTest
     [Fact]
     public void TheNextActorRidesAsPassengerThenTheCarIsFull()
     {
-        LoadMultiplayerLevel();
+        JoinRoom(1, true, 2, 3);
+        LoadLevel();
         FuelCruiserVehicle car = Car;
         Seat(car, 0, 2);
         BoardCar(car);
@@ -77,9 +64,7 @@ public class SeatTests : PluginTest
     [Fact]
     public void WithoutThePassengerSeatATakenDriverSeatMeansFull()
     {
-        GameManager.instance.gameMode = 1;
-        PhotonNetwork.JoinRoom(1, true);
-        PhotonNetwork.AddPlayer(2);
+        JoinRoom(1, true, 2);
         LoadLevel(settings: "[3. Driving]\nAllowPassengerSeat = false\n");
         Seat(Car, 0, 2);
         BoardCar(Car);

@@ -63,20 +63,13 @@ public class SpawnAndCleanupTests : PluginTest
         LoadLevel(LevelKind.Lobby);
         Assert.Empty(FuelCruiserVehicle.AllCars);
 
-        var log = new System.IO.StringWriter();
-        System.IO.TextWriter stdout = System.Console.Out;
-        System.Console.SetOut(log);
-        try
+        string log = CaptureLog(() =>
         {
             LevelGenerator.Generate(LevelKind.Level, withPoints: false);
             Run(1.5f);
-        }
-        finally
-        {
-            System.Console.SetOut(stdout);
-        }
+        });
         Assert.Empty(FuelCruiserVehicle.AllCars);
-        Assert.Contains("[Warning:FuelCruiser] No LevelPoints found; skipping Fuel Cruiser spawn.", log.ToString());
+        Assert.Contains("[Warning:FuelCruiser] No LevelPoints found; skipping Fuel Cruiser spawn.", log);
     }
 
     [Fact]

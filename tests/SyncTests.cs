@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -10,21 +9,12 @@ namespace FuelCruiser.Tests;
 
 public class SyncTests : PluginTest
 {
-    private static void JoinAs(int actor, bool master)
-    {
-        GameManager.instance.gameMode = 1;
-        PhotonNetwork.JoinRoom(actor, master);
-        PhotonNetwork.AddPlayer(master ? 2 : 1);
-    }
-
-    private static void Receive(byte code, object data) => PhotonNetwork.Deliver(new EventData { Code = code, CustomData = data });
-
     private static List<SentEvent> Sent(byte code) => PhotonNetwork.SentEvents.Where(e => e.Code == code).ToList();
 
     [Fact]
     public void TheMastersSpawnEventsRebuildTheSameCarsAndCansOnAClient()
     {
-        JoinAs(1, master: true);
+        JoinRoom(1, true, 2);
         LoadLevel();
         FuelCruiserVehicle masterCar = Car;
         Color masterPaint = Paint(masterCar);
@@ -36,7 +26,7 @@ public class SyncTests : PluginTest
         Assert.All(Sent(NetworkSync.EventSpawnCan), e => Assert.Equal(ReceiverGroup.Others, e.Options.Receivers));
 
         EngineHost.ResetWorld();
-        JoinAs(2, master: false);
+        JoinRoom(2, false, 1);
         LoadLevel();
         Assert.Empty(FuelCruiserVehicle.AllCars);
         Receive(NetworkSync.EventSpawnCar, carData);
@@ -67,7 +57,7 @@ public class SyncTests : PluginTest
     [Fact]
     public void AClientAsksTheMasterOncePerLevel()
     {
-        JoinAs(2, master: false);
+        JoinRoom(2, false, 1);
         LoadLevel();
         Run(2f);
         SentEvent request = Sent(NetworkSync.EventSyncRequest).Single();
@@ -83,8 +73,7 @@ public class SyncTests : PluginTest
     [Fact]
     public void TheMasterAnswersASyncRequestWithTheLevelSnapshot()
     {
-        JoinAs(1, master: true);
-        PhotonNetwork.AddPlayer(3);
+        JoinRoom(1, true, 2, 3);
         LoadLevel();
         FuelCruiserVehicle car = Car;
         FuelCanItem carried = FuelCanItem.AllCans[1];
@@ -112,7 +101,7 @@ public class SyncTests : PluginTest
     [Fact]
     public void StateSeatHornAndCanEventsReachTheirCarOrCan()
     {
-        JoinAs(2, master: false);
+        JoinRoom(2, false, 1);
         LoadLevel();
         Receive(NetworkSync.EventSpawnCar, new object[] { 7, new Vector3(10f, 0f, 4f), Quaternion.identity, 30f, 0, 99 });
         Receive(NetworkSync.EventSpawnCan, new object[] { 3, new Vector3(14f, 0f, 4f), Quaternion.identity, 45f });
@@ -145,7 +134,7 @@ public class SyncTests : PluginTest
     [Fact]
     public void ADepartedActorsSeatIsFreed()
     {
-        JoinAs(1, master: true);
+        JoinRoom(1, true, 2);
         LoadLevel();
         Receive(NetworkSync.EventSeatChange, new object[] { Car.CarId, 0, 2 });
         Run(1.3f);
