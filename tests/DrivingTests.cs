@@ -44,10 +44,14 @@ public class DrivingTests : PluginTest
         Hold(Key.D, 0.5f);
         Assert.Equal(yaw, car.transform.eulerAngles.y, 1);
 
+        float aim = CameraAim.Instance.aimHorizontal;
         Keyboard.current.Press(Key.W);
         Hold(Key.A, 1f);
         Keyboard.current.Release(Key.W);
-        Assert.True(Mathf.DeltaAngle(yaw, car.transform.eulerAngles.y) < -30f);
+        float turned = Mathf.DeltaAngle(yaw, car.transform.eulerAngles.y);
+        Assert.True(turned < -30f);
+        // The seated view turns with the car.
+        Assert.Equal(turned, Mathf.DeltaAngle(aim, CameraAim.Instance.aimHorizontal), 0);
     }
 
     [Fact]

@@ -121,10 +121,16 @@ public class SyncTests : PluginTest
         Assert.Equal(1, car.PassengerActorId);
         Receive(NetworkSync.EventCarAction, new object[] { 7, NetworkSync.ActionHorn });
         Assert.Same(ProceduralAudio.DualToneHorn, car.GetComponentsInChildren<AudioSource>(true).Single(s => s.name == "Audio_Horn").LastOneShot);
+        var carrier = new GameObject("RemotePlayer");
+        carrier.transform.position = new Vector3(16f, 0f, 8f);
+        carrier.AddComponent<PhotonView>().OwnerActorNr = 1;
+        carrier.AddComponent<PlayerAvatar>();
         Receive(NetworkSync.EventCanState, new object[] { 3, 1, -1, 12f, Vector3.zero, Quaternion.identity });
         Assert.True(can.IsCarried);
         Assert.False(can.IsCarriedLocally);
         Assert.Equal(12f, can.RemainingFuel);
+        Run(1f);
+        Assert.True(Vector3.Distance(new Vector3(16.22f, 0.85f, 8.52f), can.transform.position) < 0.05f);
         Receive(NetworkSync.EventCanState, new object[] { 3, 2, -1, 12f, Vector3.zero, Quaternion.identity });
         Assert.True(can.IsCarriedLocally);
         Receive(NetworkSync.EventCanState, new object[] { 3, -1, 7, 12f, new Vector3(0.26f, 0.4f, -0.58f), Quaternion.identity });
