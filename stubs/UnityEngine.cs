@@ -179,8 +179,9 @@ namespace UnityEngine
             }
         }
 
-        // Newer behaviours run first, so a behaviour created by another's Update in a frame does
-        // not see that frame's input a second time.
+        // The engine promises no order between behaviours. Newer ones run first here, so a press
+        // that seats the player through the older level manager is not seen again, in the same
+        // frame, by the car as a press to get out.
         private static void ForEachLive(Action<MonoBehaviour> call, string message)
         {
             MonoBehaviour[] snapshot = Behaviours.ToArray();
@@ -475,15 +476,21 @@ namespace UnityEngine
                 }
             }
 
+            transform.SetParent(null, false);
+            MarkTreeDestroyed();
+        }
+
+        // The whole tree's messages were sent above, so the children are only marked.
+        private void MarkTreeDestroyed()
+        {
             foreach (Transform child in transform.Children.ToArray())
             {
-                child.gameObject.DestroyNow();
+                child.gameObject.MarkTreeDestroyed();
             }
             foreach (Component c in _components.ToArray())
             {
                 c.MarkDestroyed();
             }
-            transform.SetParent(null, false);
             Destroyed = true;
             EngineHost.Objects.Remove(this);
         }
@@ -863,7 +870,7 @@ namespace UnityEngine
             return Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
         }
 
-        public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), 1.1e-44f * 8f);
+        public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), float.Epsilon * 8f);
 
         public static float DeltaAngle(float current, float target)
         {
