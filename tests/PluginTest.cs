@@ -4,7 +4,6 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using ExitGames.Client.Photon;
-using FuelCruiser;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.InputSystem;
