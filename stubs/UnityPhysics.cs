@@ -101,11 +101,6 @@ namespace UnityEngine
             return new Aabb { Min = Min - d, Max = Max + d };
         }
 
-        public Vector3 Closest(Vector3 p)
-        {
-            return new Vector3(Mathf.Clamp(p.x, Min.x, Max.x), Mathf.Clamp(p.y, Min.y, Max.y), Mathf.Clamp(p.z, Min.z, Max.z));
-        }
-
         /// <summary>
         /// Slab test of a ray against the box; false when the ray starts inside.
         /// </summary>
@@ -503,30 +498,29 @@ namespace UnityEngine
             SendTriggers();
         }
 
-        private static List<Collider> Solids()
+        // Live colliders with their world bounds, worked out once for each pass over them.
+        private static List<(Collider collider, Aabb bounds)> Placed(bool solidOnly)
         {
-            return Colliders.FindAll(c => c.Live && !c.isTrigger);
+            return Colliders.FindAll(c => c.Live && !(solidOnly && c.isTrigger)).ConvertAll(c => (c, c.WorldBounds()));
         }
 
         // A body that has sunk a little into something below it is lifted onto it.
         private static void StandUp(Rigidbody rb)
         {
-            List<Collider> solids = Solids();
+            List<(Collider collider, Aabb bounds)> solids = Placed(true);
             float lift = 0f;
-            foreach (Collider own in solids)
+            foreach ((Collider own, Aabb a) in solids)
             {
                 if (own.attachedRigidbody != rb)
                 {
                     continue;
                 }
-                Aabb a = own.WorldBounds();
-                foreach (Collider other in solids)
+                foreach ((Collider other, Aabb b) in solids)
                 {
                     if (other.attachedRigidbody == rb || Ignored.Contains(Key(own, other)))
                     {
                         continue;
                     }
-                    Aabb b = other.WorldBounds();
                     float sink = b.Max.y - a.Min.y;
                     if (a.Overlaps(b) && b.Center.y < a.Center.y && sink > lift && sink <= MaxStep)
                     {
@@ -549,18 +543,18 @@ namespace UnityEngine
 
         private static void SendContacts()
         {
-            List<Collider> solids = Solids();
+            List<(Collider collider, Aabb bounds)> solids = Placed(true);
             var now = new HashSet<(Object, Object)>();
             for (int i = 0; i < solids.Count; i++)
             {
-                Collider a = solids[i];
+                Collider a = solids[i].collider;
                 Rigidbody ra = a.attachedRigidbody;
                 for (int j = i + 1; j < solids.Count; j++)
                 {
-                    Collider b = solids[j];
+                    Collider b = solids[j].collider;
                     Rigidbody rb = b.attachedRigidbody;
                     bool moving = (ra != null && !ra.isKinematic) || (rb != null && !rb.isKinematic);
-                    if (ra == rb || !moving || Ignored.Contains(Key(a, b)) || !a.WorldBounds().Overlaps(b.WorldBounds(), ContactSkin))
+                    if (ra == rb || !moving || Ignored.Contains(Key(a, b)) || !solids[i].bounds.Overlaps(solids[j].bounds, ContactSkin))
                     {
                         continue;
                     }
@@ -595,19 +589,19 @@ namespace UnityEngine
 
         private static void SendTriggers()
         {
-            List<Collider> live = Colliders.FindAll(c => c.Live);
+            List<(Collider collider, Aabb bounds)> live = Placed(false);
             var now = new HashSet<(Collider, Collider)>();
-            foreach (Collider trigger in live)
+            foreach ((Collider trigger, Aabb tBounds) in live)
             {
                 if (!trigger.isTrigger)
                 {
                     continue;
                 }
                 Rigidbody tb = trigger.attachedRigidbody;
-                foreach (Collider other in live)
+                foreach ((Collider other, Aabb oBounds) in live)
                 {
                     Rigidbody ob = other.attachedRigidbody;
-                    if (other.isTrigger || (tb == null && ob == null) || (tb != null && tb == ob) || !trigger.WorldBounds().Overlaps(other.WorldBounds()))
+                    if (other.isTrigger || (tb == null && ob == null) || (tb != null && tb == ob) || !tBounds.Overlaps(oBounds))
                     {
                         continue;
                     }
