@@ -441,6 +441,8 @@ public class CruiserLevelManager : MonoBehaviour
 
         float bestScore = float.NegativeInfinity;
         bool found = false;
+        // The first tested point far enough from the placed cars, for the fallback below.
+        LevelPoint fallbackPoint = null;
 
         // Build collision check box scaled to the car size
         float cScale = Mathf.Clamp(ModConfig.CarScale.Value, 0.75f, 1.25f);
@@ -481,6 +483,10 @@ public class CruiserLevelManager : MonoBehaviour
             {
                 continue;
             }
+            if (fallbackPoint == null)
+            {
+                fallbackPoint = lp;
+            }
 
             // Check collisions with level geometry and other objects at 4 rotations
             for (int r = 0; r < 4; r++)
@@ -509,10 +515,11 @@ public class CruiserLevelManager : MonoBehaviour
             }
         }
 
-        // Emergency fallback: if no perfect spot found, use the first shuffled point with slight vertical boost
-        if (!found && shuffled.Count > 0)
+        // Emergency fallback: if no perfect spot found, use the first point 8 m from the other cars
+        // with slight vertical boost. With none, no car goes on top of another.
+        if (!found && fallbackPoint != null)
         {
-            bestPos = SnapToFloor(shuffled[0].transform.position, 0.12f);
+            bestPos = SnapToFloor(fallbackPoint.transform.position, 0.12f);
             bestRot = Quaternion.Euler(0f, Random.Range(0, 4) * 90f, 0f);
             return true;
         }

@@ -49,6 +49,7 @@ public class FuelCanItem : MonoBehaviour
     private bool _hasNetPose;
     private float _pourTiltLerp;
     private float _netSyncTimer;
+    private bool _netSentMoving;
 
     public static FuelCanItem FindById(int id)
     {
@@ -282,11 +283,14 @@ public class FuelCanItem : MonoBehaviour
             _collider.enabled = carrierActorId <= 0;
         }
 
-        // Loose cans snap to the given pose and record it as the interpolation target for
-        // non-master clients.
+        // Loose cans record the given pose as the interpolation target. Where the body is
+        // simulated here they snap to it; non-master clients ease toward it in Update.
         if (carrierActorId <= 0 && stowedCarId < 0)
         {
-            transform.SetPositionAndRotation(pos, rot);
+            if (_rb == null || !_rb.isKinematic)
+            {
+                transform.SetPositionAndRotation(pos, rot);
+            }
             _netTargetPos = pos;
             _netTargetRot = rot;
             _hasNetPose = true;
@@ -348,16 +352,18 @@ public class FuelCanItem : MonoBehaviour
         {
             if (SemiFunc.IsMasterClient())
             {
-                // The master broadcasts every 0.25 s, and only while the can moves faster than 0.2
-                // m/s (0.04 squared).
+                // The master broadcasts every 0.25 s while the can moves faster than 0.2 m/s (0.04
+                // squared), and once more after it slows, so others get the pose where it settles.
                 _netSyncTimer += Time.deltaTime;
                 if (_netSyncTimer >= 0.25f)
                 {
                     _netSyncTimer = 0f;
-                    if (_rb != null && _rb.linearVelocity.sqrMagnitude > 0.04f)
+                    bool moving = _rb != null && _rb.linearVelocity.sqrMagnitude > 0.04f;
+                    if (moving || _netSentMoving)
                     {
                         NetworkSync.BroadcastCanState(CanId, -1, -1, RemainingFuel, transform.position, transform.rotation);
                     }
+                    _netSentMoving = moving;
                 }
             }
             else if (_hasNetPose)

@@ -545,9 +545,9 @@ namespace FuelCruiser
             }
 
             float noise = ModConfig.HornNoiseRange.Value;
-            // Only single player, the master client or the local driver raise the enemy
+            // Only single player, the master client or this car's local driver raise the enemy
             // investigate. Other clients that replay the horn only play the sound.
-            if (noise > 0.5f && (!SemiFunc.IsMultiplayer() || SemiFunc.IsMasterClient() || LocalIsDriver))
+            if (noise > 0.5f && (!SemiFunc.IsMultiplayer() || SemiFunc.IsMasterClient() || (LocalIsDriver && IsLocalPlayerSeatedHere())))
             {
                 try { SemiFunc.EnemyInvestigate(transform.position, noise, false); } catch { }
             }

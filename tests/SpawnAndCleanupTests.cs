@@ -40,6 +40,13 @@ public class SpawnAndCleanupTests : PluginTest
         Assert.All(FuelCruiserVehicle.AllCars, c => Assert.InRange(c.CurrentFuel, 30f, 40f));
         var cars = FuelCruiserVehicle.AllCars;
         Assert.All(cars, a => Assert.All(cars, b => Assert.True(a == b || Vector3.Distance(a.transform.position, b.transform.position) >= 8f)));
+
+        // A small level with one free point takes one car, not three on the same spot.
+        RunManager.instance.ChangeLevel(true, false);
+        LevelGenerator.Generate(LevelKind.Level);
+        LevelGenerator.Instance.LevelPathPoints.RemoveAll(p => !p.Truck && p.transform.position.x != 8f);
+        Run(1.5f);
+        Assert.Single(FuelCruiserVehicle.AllCars);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Linq;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace FuelCruiser.Tests;
@@ -135,6 +136,22 @@ public class SyncTests : PluginTest
         Assert.True(can.IsCarriedLocally);
         Receive(NetworkSync.EventCanState, new object[] { 3, -1, 7, 12f, new Vector3(0.26f, 0.4f, -0.58f), Quaternion.identity });
         Assert.Equal(1, car.GetStowedCanCount());
+    }
+
+    [Fact]
+    public void TheMasterSendsWhereALooseCanComesToRest()
+    {
+        JoinRoom(1, true, 2);
+        LoadLevel();
+        FuelCanItem can = FuelCanItem.AllCans[0];
+        StandAndLookAt(can.transform.position + new Vector3(0f, 0f, -2f), can.transform.position + Vector3.up * 0.24f);
+        Tap(Key.E);
+        // The carrier dies, and the can falls from the hand to the floor.
+        PlayerAvatar.instance.deadSet = true;
+        Run(2f);
+        Assert.InRange(can.transform.position.y, -0.05f, 0.05f);
+        object[] last = Sent(NetworkSync.EventCanState).Select(e => (object[])e.Content).Last(d => (int)d[0] == can.CanId);
+        Assert.True(Vector3.Distance(can.transform.position, (Vector3)last[4]) < 0.01f);
     }
 
     [Fact]
