@@ -7,7 +7,7 @@ using HarmonyLib;
 namespace FuelCruiser
 {
     /// <summary>
-    /// 汽车主控制器 (MonoBehaviour) with rigidbody driving physics, fuel, audio and multiplayer sync.
+    /// The car's main controller, with rigidbody driving physics, fuel, audio and multiplayer sync.
     /// </summary>
     public class FuelCruiserVehicle : MonoBehaviour
     {
