@@ -552,7 +552,7 @@ namespace FuelCruiser
                 try { SemiFunc.EnemyInvestigate(transform.position, noise, false); } catch { }
             }
 
-            if (broadcast) NetworkSync.BroadcastCarAction(CarId, 1);
+            if (broadcast) NetworkSync.BroadcastCarAction(CarId, NetworkSync.ActionHorn);
         }
 
         public void TriggerUnflip(bool broadcast)
@@ -573,7 +573,7 @@ namespace FuelCruiser
             }
 
             PlayOneShot(ProceduralAudio.DoorClunk, 0.9f, 0.75f);
-            if (broadcast) NetworkSync.BroadcastCarAction(CarId, 2);
+            if (broadcast) NetworkSync.BroadcastCarAction(CarId, NetworkSync.ActionUnflip);
         }
 
         private void TryStartEngine(bool autoStartOnBoard)
