@@ -24,7 +24,7 @@ public class CargoBedStabilizer : MonoBehaviour
         
         // Half-extents are 0.46 x 0.21 x 0.29. The prune bounds in FixedUpdate are wider, so an
         // item is not dropped right at the trigger edge.
-        BoxCollider box = base.gameObject.AddComponent<BoxCollider>();
+        BoxCollider box = gameObject.AddComponent<BoxCollider>();
         box.isTrigger = true;
         box.center = Vector3.zero;
         box.size = new Vector3(0.92f, 0.42f, 0.58f);
@@ -110,7 +110,7 @@ public class CargoBedStabilizer : MonoBehaviour
             }
 
             // Drop items that have left the bed bounds (checked in local coordinates)
-            Vector3 localPos = base.transform.InverseTransformPoint(pgo.transform.position);
+            Vector3 localPos = transform.InverseTransformPoint(pgo.transform.position);
             if (Mathf.Abs(localPos.x) > 0.62f || Mathf.Abs(localPos.z) > 0.45f || localPos.y < -0.3f || localPos.y > 0.72f)
             {
                 _pruneBuffer.Add(pgo);
@@ -168,7 +168,7 @@ public class CargoBedStabilizer : MonoBehaviour
 
                 // Inside the clamp box the offset is zero and no spring acts. An item at local x
                 // 0.5 is pulled toward 0.36.
-                Vector3 worldRestingPos = base.transform.TransformPoint(restingLocal);
+                Vector3 worldRestingPos = transform.TransformPoint(restingLocal);
                 Vector3 diff = worldRestingPos - pgo.transform.position;
                 
                 // Only allow downward pull so cargo is never lifted upward
