@@ -165,7 +165,7 @@ namespace FuelCruiser
                 // Centres the eight LEDs on the bezel's X of 0.12, 0.034 apart. Segment 0 lands at
                 // 0.12 - 3.5 * 0.034 = 0.001 and segment 7 at 0.239, inside the bezel's 0.32
                 // width.
-                float x = 0f + ((segment - 3.5f) * 0.034f) + 0.12f;
+                float x = ((segment - 3.5f) * 0.034f) + 0.12f;
                 Part(PrimitiveType.Cube, "FuelLed_" + segment, visualRoot.transform, new Vector3(x, 0.665f, 0.184f), new Vector3(-20f, 0f, 0f), new Vector3(0.024f, 0.042f, 0.012f), ledMat);
             }
 

@@ -500,7 +500,7 @@ public class CruiserLevelManager : MonoBehaviour
                     // (+4) outweighs 36 m of distance error.
                     float distScore = -Mathf.Abs(distTruck - 22f) * 0.5f;
                     float roomBias = RuntimeHelpers.IsLevelPointInStartRoom(lp) ? -14f : 4f;
-                    float noise = (Random.Range(-2f, 2f));
+                    float noise = Random.Range(-2f, 2f);
                     
                     float score = distScore + roomBias + noise;
                     if (score > bestScore)
