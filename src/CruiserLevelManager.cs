@@ -671,8 +671,8 @@ public class CruiserLevelManager : MonoBehaviour
                         // has room for. At 2 L/s and 60 fps that is about 0.033 L. Only what the
                         // can actually gave is added to the car.
                         float drainPerFrame = ModConfig.RefuelRatePerSecond.Value * Time.deltaTime;
-                        float carroom = lookCar.MaxFuel - lookCar.CurrentFuel;
-                        float actualTransfer = carriedCan.DrainFuel(Mathf.Min(drainPerFrame, carroom));
+                        float carRoom = lookCar.MaxFuel - lookCar.CurrentFuel;
+                        float actualTransfer = carriedCan.DrainFuel(Mathf.Min(drainPerFrame, carRoom));
 
                         if (actualTransfer > 0f)
                         {

@@ -482,8 +482,8 @@ namespace FuelCruiser
                 float w2 = 2f * Mathf.PI * f2 * t;
                 float tone = Mathf.Sin(w1) + 0.45f * Mathf.Sin(w1 * 2f) + 0.25f * Mathf.Sin(w1 * 3f)
                            + Mathf.Sin(w2) + 0.45f * Mathf.Sin(w2 * 2f) + 0.25f * Mathf.Sin(w2 * 3f);
-                float out2 = (float)System.Math.Tanh(tone * 0.65f);
-                data[i] = Mathf.Clamp(out2 * env * 0.72f, -0.95f, 0.95f);
+                float clipped = (float)System.Math.Tanh(tone * 0.65f);
+                data[i] = Mathf.Clamp(clipped * env * 0.72f, -0.95f, 0.95f);
             }
             return MakeClip("FC_DualToneHorn", data);
         }
@@ -499,21 +499,21 @@ namespace FuelCruiser
             var rng = new System.Random(505);
 
             float noiseState = 0f;
-            float prevNoise  = 0f;
+            float slowNoise  = 0f;
 
             for (int i = 0; i < samples; i++)
             {
                 float t = i / (float)SampleRate;
                 float raw = (float)(rng.NextDouble() * 2.0 - 1.0);
                 noiseState = noiseState * 0.85f + raw * 0.15f;
-                prevNoise  = prevNoise  * 0.93f + noiseState * 0.07f;
+                slowNoise  = slowNoise  * 0.93f + noiseState * 0.07f;
 
                 float phase  = (t * 4f) % 1f;
                 float splash = Mathf.Lerp(210f, 520f, phase);
                 float splashEnv = Mathf.Sin(phase * Mathf.PI);
                 float splashTone = Mathf.Sin(2f * Mathf.PI * splash * t) * splashEnv * 0.28f;
 
-                float hiss = (noiseState - prevNoise) * 0.65f + prevNoise * 0.35f;
+                float hiss = (noiseState - slowNoise) * 0.65f + slowNoise * 0.35f;
                 data[i] = Mathf.Clamp((hiss * (0.65f + 0.35f * splashEnv) + splashTone) * 0.75f, -0.95f, 0.95f);
             }
             return MakeClip("FC_FuelPourLoop", data);
