@@ -251,10 +251,7 @@ namespace FuelCruiser
                     case EventSyncRequest:
                     {
                         if (!PhotonNetwork.IsMasterClient) break;
-                        object data = photonEvent.CustomData;
-                        int requestingActor;
-                        if (data is int) requestingActor = (int)data;
-                        else break;
+                        if (photonEvent.CustomData is not int requestingActor) break;
                         CruiserLevelManager.SendCurrentLevelSnapshotTo(requestingActor);
                         break;
                     }
