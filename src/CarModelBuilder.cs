@@ -1,5 +1,3 @@
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
 
 namespace FuelCruiser

@@ -1,11 +1,7 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
 using System;
-using UnityEngine.Rendering;
 
 namespace FuelCruiser
 {

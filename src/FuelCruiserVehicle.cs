@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using BepInEx;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using HarmonyLib;
 
 namespace FuelCruiser
 {
