@@ -1191,7 +1191,7 @@ namespace FuelCruiser
         {
             if (_visuals == null) return;
 
-            // A. Steering visuals & wheel spins
+            // Steering visuals & wheel spins
             if (IsControlledLocally())
             {
                 float targetSteer = _inputSteer * 30f;
@@ -1227,7 +1227,7 @@ namespace FuelCruiser
                 }
             }
 
-            // B. Beacon sweeping light
+            // Beacon sweeping light
             if (_visuals.RoofBeaconLight != null)
             {
                 // The beacon also pulses while refuelling with the engine off.
@@ -1246,7 +1246,7 @@ namespace FuelCruiser
                 }
             }
 
-            // C. Fuel Cap Ring LED colors
+            // Fuel Cap Ring LED colors
             if (_visuals.FuelCapRingMaterial != null)
             {
                 Color capEmit;
@@ -1267,7 +1267,7 @@ namespace FuelCruiser
                 RuntimeHelpers.SetMaterialEmission(_visuals.FuelCapRingMaterial, capEmit);
             }
 
-            // D. Exhaust Sputter Particles
+            // Exhaust Sputter Particles
             if (_visuals.ExhaustParticles != null)
             {
                 var emission = _visuals.ExhaustParticles.emission;
@@ -1301,7 +1301,7 @@ namespace FuelCruiser
                 }
             }
 
-            // E. Refueling Fill Splash
+            // Refueling Fill Splash
             if (_visuals.RefuelParticles != null)
             {
                 if (_isRefuelingThisFrame && !_visuals.RefuelParticles.isPlaying) _visuals.RefuelParticles.Play();
